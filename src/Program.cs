@@ -13,7 +13,7 @@ namespace CSharpWriterExample
             var value3 = 4;
 
             // create COM server instance
-            var testWriter = (MDF4Writer.MDF4Writer)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("{891BCB49-095B-417C-9235-564194E85533}")));
+            var testWriter = (MDF4Writer.MDF4Writer)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("{891BCB49-095B-417C-9235-564194E85533}")) ?? typeof(MDF4Writer.MDF4Writer));
 
             int group1, group2, signal1, signal2, signal3, signal4, signal5, signal6, signal7;
 
