@@ -7,10 +7,10 @@ namespace CSharpWriterExample
     {
         static void Main(string[] args)
         {
-            // define signal values
-            var value1 = 0;
-            var value2 = 2;
-            var value3 = 4;
+            // define data types
+            var unsignedType = 0;
+            var signedType = 2;
+            var floatType = 4;
 
             // create COM server instance
             var testWriter = (MDF4Writer.MDF4Writer)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("{891BCB49-095B-417C-9235-564194E85533}")) ?? typeof(MDF4Writer.MDF4Writer));
@@ -41,16 +41,16 @@ namespace CSharpWriterExample
             // add group
             testWriter.AddGroup("Group 1 Test", numberOfRecords1, out group1);
             testWriter.AddTimeInfo(group1, "Time", "s", 0.1, 10);
-            testWriter.AddSignal(group1, "Square", "Signal with square wave", value1, 8, "V", 1.0, 0.0, 0, 0.0, out signal1);
-            testWriter.AddSignal(group1, "Sawtooth", "Signal with sawtooth wave", value2, 8, "A", 1.0, 0.0, 0, 0.0, out signal2);
-            testWriter.AddSignal(group1, "Ramp", "Signal with ramp wave", value3, 64, "m", 1.0, 0.0, 0, 0.0, out signal3);
+            testWriter.AddSignal(group1, "Square", "Signal with square wave", unsignedType, 8, "V", 1.0, 0.0, 0, 0.0, out signal1);
+            testWriter.AddSignal(group1, "Sawtooth", "Signal with sawtooth wave", signedType, 8, "A", 1.0, 0.0, 0, 0.0, out signal2);
+            testWriter.AddSignal(group1, "Ramp", "Signal with ramp wave", floatType, 64, "m", 1.0, 0.0, 0, 0.0, out signal3);
 
             // add group with time signal
             testWriter.AddGroup64("Group 2 Test", numberOfRecords1, out group2);
-            testWriter.AddTimeSignal(group2, "Time", value3, 64, "s", out signal4);
-            testWriter.AddSignal(group2, "Square", "Signal with square wave", value1, 8, "V", 1.0, 0.0, 1, -100.0, out signal5);
-            testWriter.AddSignal(group2, "Sawtooth", "Signal with sawtooth wave", value2, 8, "A", 0.1, -5.0, 1, 0.0, out signal6);
-            testWriter.AddSignal(group2, "Ramp", "Signal with ramp wave", value3, 64, "m", 1.0, 0.0, 1, 0.0, out signal7);
+            testWriter.AddTimeSignal(group2, "Time", floatType, 64, "s", out signal4);
+            testWriter.AddSignal(group2, "Square", "Signal with square wave", unsignedType, 8, "V", 1.0, 0.0, 1, -100.0, out signal5);
+            testWriter.AddSignal(group2, "Sawtooth", "Signal with sawtooth wave", signedType, 8, "A", 0.1, -5.0, 1, 0.0, out signal6);
+            testWriter.AddSignal(group2, "Ramp", "Signal with ramp wave", floatType, 64, "m", 1.0, 0.0, 1, 0.0, out signal7);
 
             // create groups headers and signal description blocks
             testWriter.MakeGroups();
