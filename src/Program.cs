@@ -83,14 +83,14 @@ namespace CSharpWriterExample
                     t2 = sum;
                 // set signal values
                 testWriter.SetSignalValue(group2, signal4, sum, 0);
-                var group = 0;
+                var noValue = 0;
                 // The last argument is 1 only at record 5000, where the square wave switches from
                 // 0 to 255.
                 if (i == (numberOfRecords1 / 2))
-                    group = 1;
-                testWriter.SetSignalValue(group2, signal5, (i < numberOfRecords1 / 2) ? 0.0 : 255.0, group);
-                testWriter.SetSignalValue(group2, signal6, (i % 10) - 5.0, group);
-                testWriter.SetSignalValue(group2, signal7, i, group);
+                    noValue = 1;
+                testWriter.SetSignalValue(group2, signal5, (i < numberOfRecords1 / 2) ? 0.0 : 255.0, noValue);
+                testWriter.SetSignalValue(group2, signal6, (i % 10) - 5.0, noValue);
+                testWriter.SetSignalValue(group2, signal7, i, noValue);
                 testWriter.WriteRecord(group2);
             }
 
